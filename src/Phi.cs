@@ -1,0 +1,10 @@
+using System;
+
+namespace com.ixleria.allerel {
+    /// <summary>
+    /// Adds nothing to GPU.
+    /// </summary>
+    [Serializable]
+    class Phi : GPU {
+    }
+}

@@ -1,0 +1,9 @@
+namespace com.ixleria.allerel.common
+{
+    /// <summary>
+    /// Empty type with no members.
+    /// </summary>
+    class mic
+    {
+    }
+}
