@@ -703,4 +703,30 @@ namespace com.ixleria.allerel
         internal TemperatureSensor temperatureSensor = new TemperatureSensor();
         internal FanSpeed fanSpeed = new FanSpeed();
     }
+
+    // ADL entry points as delegates, matching the ADLImport externs they wrap. Top-level because
+    // AtiAdapterScanner has static members with the same names.
+    // ADL's allocation callback is __stdcall on Windows, which is the default for a delegate
+    // passed to native code, and Linux has a single C convention, so no attribute is needed.
+    internal delegate IntPtr ADL_Main_Memory_Alloc(int size);
+    internal delegate adlReturnCode ADL_Main_Control_Create(ADL_Main_Memory_Alloc callback, int enumConnectedAdapters);
+    internal delegate adlReturnCode ADL_Main_Control_Destroy();
+    internal delegate adlReturnCode ADL_Adapter_NumberOfAdapters_Get(ref int numAdapters);
+    internal delegate adlReturnCode ADL_Adapter_AdapterInfo_Get(IntPtr info, int inputSize);
+    internal delegate adlReturnCode ADL_Overdrive5_CurrentActivity_Get(int adapterIndex, ref AtiAdapterScanner.ADLPMActivity activity);
+
+    // The buffer ADL_Adapter_AdapterInfo_Get fills: ADL_MAX_ADAPTERS records in a row.
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct ADLAdapterInfoArrayWindows
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AtiAdapterScanner.ADL_MAX_ADAPTERS)]
+        internal ADLAdapterInfoWindows[] ADLAdapterInfo;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct ADLAdapterInfoArrayLinux
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AtiAdapterScanner.ADL_MAX_ADAPTERS)]
+        internal ADLAdapterInfoLinux[] ADLAdapterInfo;
+    }
 }

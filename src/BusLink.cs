@@ -2,7 +2,6 @@ using System.Net.Sockets;
 using System.Xml.Serialization;
 using Microsoft.Win32;
 using System.Management;
-using com.ixleria.debug;
 
 namespace com.ixleria.allerel {
 	/// <summary>

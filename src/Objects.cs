@@ -6,6 +6,7 @@ namespace com.ixleria.allerel
     /// Field order and Pack = 8 must match the native layout; reordering fields shifts every later
     /// offset.
     /// </summary>
+    [System.Serializable]
     [StructLayout(LayoutKind.Sequential, Pack = 8)]
     unsafe internal struct NvVoltageDomain
     {
@@ -21,6 +22,7 @@ namespace com.ixleria.allerel
         internal NvVoltage[] voltages;
     }
 
+    [System.Serializable]
     [StructLayout(LayoutKind.Sequential, Pack = 8)]
     unsafe internal struct NvVoltage
     {
@@ -54,4 +56,30 @@ namespace com.ixleria.allerel
     }
 
     internal delegate void ProcessEventHandler(Win32_Process proc);
+
+    /// <summary>
+    /// Packed into a nibble each (gpuXpander.getFanStatus), so values stay below 16.
+    /// </summary>
+    enum FanStatus : byte
+    {
+        fault = 0,
+        good = 1,
+        notImplemented = 2,
+        unknown = 3
+    }
+
+    enum FanControl : byte
+    {
+        auto = 0,
+        full = 1,
+        notImplemented = 2,
+        unknown = 3
+    }
+
+    /// <summary>
+    /// Registered by cvacs as "gemmServer"; nothing calls a member of it yet.
+    /// </summary>
+    class gemm : System.MarshalByRefObject
+    {
+    }
 }

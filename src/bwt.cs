@@ -106,7 +106,7 @@ namespace com.ixleria.allerel
                 float elapsedTimeInMS = cuda.ElapsedTime(start, stop);
 
                 // calc bandwidth in MB/s
-                elapsedTimeInMs = (1024.0f * (float)(nbytes) * (float)(iterations)) / (elapsedTimeInMS * (float)(1 << 20));
+                elapsedTimeInMs = (1000.0f * (float)(nbytes) * (float)(iterations)) / (elapsedTimeInMS * (float)(1 << 20));
             }
             catch (ThreadInterruptedException)
             {

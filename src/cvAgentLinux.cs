@@ -174,6 +174,7 @@ namespace com.ixleria.allerel
 
         static int Main(string[] args)
         {
+            if (cvacsMain(args)) return (int)exitCode.good;
             // A terminal on stdin means an interactive start. Only a first argument of "console"
             // runs the agent in the foreground with debugging. Otherwise the panel opens.
             if (Syscall.isatty(0))

@@ -42,7 +42,7 @@ namespace com.ixleria.allerel {
                   typeof(Cuda), "cudaServer",
                   WellKnownObjectMode.Singleton);
                 RemotingConfiguration.RegisterWellKnownServiceType(
-                  typeof(adl), "adlServer",
+                  typeof(AtiAdapterScanner), "adlServer",
                   WellKnownObjectMode.Singleton);
                 RemotingConfiguration.RegisterWellKnownServiceType(
                   typeof(gemm), "gemmServer",

@@ -5,7 +5,6 @@ using System.Xml.Serialization;
 using System.Diagnostics;
 using Microsoft.Win32;
 using System.Management;
-using com.ixleria.debug;
 
 namespace com.ixleria.allerel {
 	[Serializable]

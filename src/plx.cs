@@ -508,7 +508,7 @@ namespace com.ixleria.allerel
             status = PlxPci_DeviceFind(ref key, 0);
             if (status == plxStatus.ApiSuccess)
             {
-                new xio(key.bus);
+                new BusLink(key.bus);
 
                 // Add host interface as a downstream port for upstream adapter
                 foreach (plxSwitch ad in adapters)

@@ -350,7 +350,7 @@ namespace com.ixleria.allerel
             }
             // Each port's registers sit in a 4 KB window, so the offset is moved by PortNumber *
             // 0x1000. For example, port 3 at 0x78 reads 0x3078.
-            UInt32 portOffset = offset + (ports[portNumber].portProperties.PortNumber * 0x1000);
+            UInt32 portOffset = offset + (UInt32)(ports[portNumber].portProperties.PortNumber * 0x1000);
             uint val = PlxPci_PlxMappedRegisterRead (ref device, portOffset, out rc);
             if (rc != plx.plxStatus.ApiSuccess) {
                 return 0xffffffff;
@@ -367,7 +367,7 @@ namespace com.ixleria.allerel
             if (rc != plx.plxStatus.ApiSuccess) {
                 return rc;
             }
-            UInt32 portOffset = offset + (ports[portNumber].portProperties.PortNumber * 0x1000);
+            UInt32 portOffset = offset + (UInt32)(ports[portNumber].portProperties.PortNumber * 0x1000);
             rc = PlxPci_PlxMappedRegisterWrite (ref device, portOffset, value);
             plx.PlxPci_DeviceClose (ref device);
             return rc;
@@ -385,7 +385,7 @@ namespace com.ixleria.allerel
             if (rc != plx.plxStatus.ApiSuccess) {
                 return rc;
             }
-            UInt32 portOffset = offset + (ports[portNumber].portProperties.PortNumber * 0x1000);
+            UInt32 portOffset = offset + (UInt32)(ports[portNumber].portProperties.PortNumber * 0x1000);
             uint val = PlxPci_PlxMappedRegisterRead (ref device, portOffset, out rc);
             if (rc != plx.plxStatus.ApiSuccess)
                 return rc;
