@@ -58,6 +58,7 @@ namespace com.ixleria.allerel
 
         // Guards what the cycle scans and the clients read.
         private readonly object cycleLock = new object();
+        private plxSwitch[] switches = new plxSwitch[0];
         private List<gpuXpander> xpanders = new List<gpuXpander>();
         private pciDevice[] notBehindXpander = new pciDevice[0];
         private ManualResetEvent stopping = new ManualResetEvent(false);
@@ -394,13 +395,12 @@ namespace com.ixleria.allerel
         private void cycle()
         {
             setServiceStatus();
-            plxSwitch[] previous = plx.adapters;
             plx.scanDevices();
-            if (sameSwitches(previous, plx.adapters))
+            if (sameSwitches(switches, plx.adapters))
             {
                 // The same switches are kept, so their ports keep their monitoring state.
-                plx.adapters = previous;
-                foreach (plxSwitch Switch in previous)
+                plx.adapters = switches;
+                foreach (plxSwitch Switch in switches)
                     foreach (plxSwitch.port port in Switch.ports)
                         port.pciDevices = new pciDevice[plxSwitch.MAX_DEVICES];
             }
@@ -409,6 +409,7 @@ namespace com.ixleria.allerel
                 foreach (gpuXpander xpander in xpanders)
                     foreach (plxSwitch Switch in xpander.Switches)
                         Switch.StopPerfStats();
+                switches = plx.adapters;
                 xpanders = new List<gpuXpander>();
                 foreach (plxSwitch Switch in plx.adapters)
                 {
@@ -469,7 +470,7 @@ namespace com.ixleria.allerel
             if (previous.Length != now.Length)
                 return false;
             for (int i = 0; i < now.Length; i++)
-                if (previous[i] == null || previous[i].adapterNumber != now[i].adapterNumber
+                if (previous[i].adapterNumber != now[i].adapterNumber
                     || previous[i].deviceKey.bus != now[i].deviceKey.bus || previous[i].portCount != now[i].portCount)
                     return false;
             return true;
