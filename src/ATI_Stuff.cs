@@ -566,6 +566,7 @@ namespace com.ixleria.allerel
             result = ADLImport.ADL_Overdrive5_FanSpeedInfo_Get(adapterIndex, 0, ref fanSpeedInfo);
 
             ADLFanSpeedValue fanSpeedValue = new ADLFanSpeedValue();
+            fanSpeedValue.SpeedType = 1; // ADL_DL_FANCTRL_SPEED_TYPE_PERCENT
             result = ADLImport.ADL_Overdrive5_FanSpeed_Get(adapterIndex, 0, ref fanSpeedValue);
             atiGPUs[i].fanSpeed.speed = fanSpeedValue.FanSpeed;
             atiGPUs[i].fanSpeed.status = result;

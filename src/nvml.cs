@@ -198,6 +198,7 @@ static extern nvmlReturn_t nvmlDeviceGetMaxClockInfo(IntPtr device,nvmlClockType
 	
 	internal static nvmlReturn_t shutdown()
 	{
+		initialized=false;
 		return nvmlShutdown();
 	}
 

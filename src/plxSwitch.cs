@@ -1680,9 +1680,9 @@ namespace com.ixleria.allerel
 
         void getErrors (port port, int portNumber) {
             uint dsc = getDeviceStatusAndControl (portNumber);
-            // The first call for a port only zeroes the counters and marks the port as reset.
-            // Errors are accumulated from the second call on, so nothing is counted from before
-            // monitoring began.
+            // The first call for a port only zeroes the counters, clears the status bits and marks
+            // the port as reset. Errors are accumulated from the second call on, so nothing is
+            // counted from before monitoring began.
             if (port.reset) {
                 uint ced = (dsc >>(int)deviceStatusAndControl.correctableErrorDetected) & 1; 
                 uint ned = (dsc >> (int)deviceStatusAndControl.nonFatalErrorDetected) & 1; 
@@ -1724,6 +1724,7 @@ namespace com.ixleria.allerel
                 }
             }
             else {
+                setDeviceStatusAndControl (portNumber, dsc | errorReportingBitMask);
                 if (plxChip > 0x8700) {
                     resetRxErrorCount (portNumber);
                     resetBadTPLCount (portNumber);

@@ -319,7 +319,13 @@ static hw_dev *mapped(PLX_DEVICE_OBJECT *dev, uint32_t *offset, int *status)
 uint32_t PlxPci_PlxMappedRegisterRead(PLX_DEVICE_OBJECT *dev, uint32_t offset, int *status)
 {
     hw_dev *d = mapped(dev, &offset, status);
-    return d ? hw_reg_read(d, offset) : 0;
+    if (!d)
+        return 0;
+    uint32_t value = hw_reg_read(d, offset);
+    // The rx error, bad TLP and bad DLLP counters reset when read.
+    if (offset == 0xBF0 || offset == 0xFAC || offset == 0xFB0)
+        hw_reg_write(d, offset, 0);
+    return value;
 }
 
 int PlxPci_PlxMappedRegisterWrite(PLX_DEVICE_OBJECT *dev, uint32_t offset, uint32_t value)
