@@ -230,18 +230,17 @@ namespace GASS.CUDA {
     // Driver calls that throw CUDAException instead of returning a CUresult.
     public class CUDA {
         Device[] devices;
+        bool initialize;
 
         public CUDA(bool initialize) {
             if (initialize) Check(Native.cuInit(0));
         }
 
-        // Makes no context: callers make their own with CreateContext. With initialize the
-        // ordinal is checked to name a device.
-        public CUDA(int ordinal, bool initialize) : this(initialize) {
-            if (initialize) {
-                int device = 0;
-                Check(Native.cuDeviceGet(ref device, ordinal));
-            }
+        // Makes no context (callers make their own with CreateContext) and calls no driver
+        // function: bwt keeps one in a static field, so a missing driver or device is reported
+        // by the first CreateContext, which initializes the driver.
+        public CUDA(int ordinal, bool initialize) {
+            this.initialize = initialize;
         }
 
         // Read from the driver on first use, then kept for this object.
@@ -284,6 +283,7 @@ namespace GASS.CUDA {
 
         // The new context becomes current on the calling thread.
         public CUcontext CreateContext(int ordinal, CUCtxFlags flags) {
+            if (initialize) Check(Native.cuInit(0));
             CUdevice device = new CUdevice();
             Check(Native.cuDeviceGet(ref device.Pointer, ordinal));
             CUcontext ctx = new CUcontext();
