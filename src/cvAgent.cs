@@ -110,16 +110,8 @@ namespace com.ixleria.allerel
         protected override void OnStart(string[] args)
         {
             stopping.Reset();
-            try
-            {
-                listenerPort = readConfig().listenerPort;
-            }
-            catch (Exception e)
-            {
-                writeEventLogOnce("Cannot read " + ConfigFilename + ": " + e.Message, EventLogEntryType.Warning);
-            }
             startChild();
-            startListener(listenerPort);
+            rereadConfig();
             cycleThread = new Thread(run);
             cycleThread.IsBackground = true;
             cycleThread.Start();
@@ -171,16 +163,21 @@ namespace com.ixleria.allerel
             }
         }
 
+        /// <summary>
+        /// Listens on the port in config.xml; on the current one when it cannot be read.
+        /// </summary>
         private void rereadConfig()
         {
+            int port = listenerPort;
             try
             {
-                startListener(readConfig().listenerPort);
+                port = readConfig().listenerPort;
             }
             catch (Exception e)
             {
                 writeEventLogOnce("Cannot read " + ConfigFilename + ": " + e.Message, EventLogEntryType.Warning);
             }
+            startListener(port);
         }
 
         /// <summary>
