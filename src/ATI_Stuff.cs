@@ -475,7 +475,7 @@ namespace com.ixleria.allerel
                     {
                         atiGPUs.Add(new atiGPU(AdaptersWindows.ADLAdapterInfo[i]));
                         adapterIndex = AdaptersWindows.ADLAdapterInfo[i].AdapterIndex;
-                        update(adapterIndex, i);
+                        update(adapterIndex, atiGPUs.Count - 1);
                     }
             }
             else if (Environment.OSVersion.Platform == PlatformID.Unix)
@@ -489,7 +489,7 @@ namespace com.ixleria.allerel
                     {
                         atiGPUs.Add(new atiGPU(AdaptersLinux.ADLAdapterInfo[i]));
                         adapterIndex = AdaptersLinux.ADLAdapterInfo[i].AdapterIndex;
-                        update(adapterIndex, i);
+                        update(adapterIndex, atiGPUs.Count - 1);
                     }
             }
             // The buffer came from AllocCoTaskMem in getAdapterInfo, so it is released with the
@@ -571,8 +571,8 @@ namespace com.ixleria.allerel
             atiGPUs[i].fanSpeed.speed = fanSpeedValue.FanSpeed;
             atiGPUs[i].fanSpeed.status = result;
 
-            int temp = 0;
-            result = ADLImport.ADL_Overdrive5_Temperature_Get(adapterIndex, ref temp);
+            ADLTemperature temp = new ADLTemperature();
+            result = ADLImport.ADL_Overdrive5_Temperature_Get(adapterIndex, 0, ref temp);
         }
         /// <summary>
         /// provides access to an array of GPU side factor data.

@@ -306,6 +306,7 @@ namespace com.ixleria.allerel {
 			}
 			uint tachReading0;
 			tachReading.status = NVAPI.GPU_GetTachReading(handle, out tachReading0);
+			tachReading.reading = tachReading0;
 			return;
 		}
 
@@ -332,6 +333,7 @@ namespace com.ixleria.allerel {
 			}
 			uint power = 0;
 			NVAPI.SYS_GetVenturaPowerReading(NvVenturaDevice.VENTURA_DEVICE_SYSTEM, out power);
+			powerUsage = power;
 		}
 
 		private void getCoolerSettings() {

@@ -44,6 +44,11 @@ namespace com.ixleria.allerel
 			internal uint bus;
 			internal uint device;
 			private uint pciDeviceId;
+			private uint pciSubSystemId;
+			private uint reserved0;
+			private uint reserved1;
+			private uint reserved2;
+			private uint reserved3;
 	}	
 
 	
@@ -176,12 +181,12 @@ static extern nvmlReturn_t nvmlDeviceGetMaxClockInfo(IntPtr device,nvmlClockType
 					return nvmlReturn_t.NVML_LIBRARY_NOT_FOUND;
 				}
 			}
-			TimeSpan s=DateTime.Now.TimeOfDay;
+			Stopwatch s=Stopwatch.StartNew();
 			ret=nvmlInit();
-			TimeSpan e=DateTime.Now.TimeOfDay;
-			// Time of day is used, so a run that crosses midnight gives a negative delay and no
-			// warning. For example, 4500 ms logs "over 4 seconds" because of integer division.
-			int delay=(int)(e.TotalMilliseconds-s.TotalMilliseconds);
+			s.Stop();
+			// A monotonic timer, so midnight or a clock change does not skew the delay. For
+			// example, 4500 ms logs "over 4 seconds" because of integer division.
+			int delay=(int)s.ElapsedMilliseconds;
 			if (delay>4000) cvAgent.eventLog.WriteEntry("NVIDIA NVML Initialization took too long (over "+(delay/1000)+" seconds)",EventLogEntryType.Warning);
 		}
 		catch{
@@ -296,7 +301,7 @@ static extern nvmlReturn_t nvmlDeviceGetMaxClockInfo(IntPtr device,nvmlClockType
 		[STAThread]
 		static int Main(string[] args)
 		{
-			init();
+			if (init() != nvmlReturn_t.NVML_SUCCESS) return 1;
 			getDriverVersion();
 			scan();
 			setApplicationsClocks();

@@ -1,9 +1,11 @@
 // Stand-in for AMD's Display Library on Linux (libatiadlxx.so): the ADL_* and
 // ADL2_* calls that ATI_Stuff.cs imports, answered for the AMD GPUs (vendor
-// 0x1002, class 0x03) of the hardware description (hw.c); adapter index i is the
-// i-th of them in bus order. Return codes and records are ADL's (Linux layout).
+// 0x1002, class 0x03) of the hardware description (hw.c), and for other GPUs
+// described with adl=1 (display adapters of another vendor that the driver lists
+// too, with their own vendor id); adapter index i is the i-th of them in bus order.
+// Return codes and records are ADL's (Linux layout).
 // GPU keys: name temp (C) fan (%) fan_rpm util_gpu (%) clock_core clock_mem (MHz)
-//   vddc (mV) perf_level power (mW) active (0/1, default 1).
+//   vddc (mV) perf_level power (mW) active (0/1, default 1) adl (1: listed).
 // A reading that is not described is ADL_ERR_NOT_SUPPORTED.
 #define _GNU_SOURCE
 #include "hw.h"
@@ -47,10 +49,19 @@ _Static_assert(sizeof(AdapterInfo) == 1060, "ADLAdapterInfoLinux");
 static int created;                     // ADL_Main_Control_Create done
 static int context;                     // what an ADL2 context handle points to
 
+// The index-th listed adapter in bus order, or NULL.
+static hw_dev *listed(int index)
+{
+    for (hw_dev *d = hw_get()->devs; d; d = d->next)
+        if (d->class_code >> 16 == 0x03 && (d->vendor == AMD || hw_int(d->kv, "adl", 0)) && index-- == 0)
+            return d;
+    return NULL;
+}
+
 // The GPU of an adapter index, with the status of the check.
 static hw_dev *adapter(int index, int *status)
 {
-    hw_dev *d = created && index >= 0 ? hw_gpu(AMD, index) : NULL;
+    hw_dev *d = created && index >= 0 ? listed(index) : NULL;
     *status = !created ? ADL_ERR_NOT_INIT : d ? ADL_OK : ADL_ERR_INVALID_ADL_IDX;
     return d;
 }
@@ -112,7 +123,8 @@ int ADL_Adapter_NumberOfAdapters_Get(int *count)
         return ADL_ERR_NOT_INIT;
     if (!count)
         return ADL_ERR_NULL_POINTER;
-    *count = hw_gpu_count(AMD);
+    for (*count = 0; listed(*count); ++*count)
+        ;
     return ADL_OK;
 }
 
@@ -126,7 +138,7 @@ int ADL_Adapter_AdapterInfo_Get(AdapterInfo *info, int inputSize)
         return ADL_ERR_NULL_POINTER;
     if (inputSize > 0)
         memset(info, 0, inputSize);
-    for (int i = 0; (i + 1) * (int)sizeof *info <= inputSize && (d = hw_gpu(AMD, i)); i++) {
+    for (int i = 0; (i + 1) * (int)sizeof *info <= inputSize && (d = listed(i)); i++) {
         const char *name = hw_str(d->kv, "name");
         AdapterInfo *a = &info[i];
         a->iSize = sizeof *a;
@@ -135,7 +147,7 @@ int ADL_Adapter_AdapterInfo_Get(AdapterInfo *info, int inputSize)
         a->iBusNumber = d->bus;
         a->iDeviceNumber = d->slot;
         a->iFunctionNumber = d->fn;
-        a->iVendorID = AMD;
+        a->iVendorID = d->vendor;
         snprintf(a->strAdapterName, ADL_MAX_PATH, "%s", name ? name : "");
         a->iPresent = 1;
         a->iXScreenNum = -1;            // no X screen

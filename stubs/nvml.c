@@ -19,9 +19,10 @@ enum {
 
 #define NVIDIA 0x10DE
 
-typedef struct {                // nvmlPciInfo_t as nvml.cs declares it
+typedef struct {                // nvmlPciInfo_t of nvmlDeviceGetPciInfo (v1)
     char busId[16];
-    unsigned domain, bus, device, pciDeviceId;
+    unsigned domain, bus, device, pciDeviceId, pciSubSystemId;
+    unsigned reserved0, reserved1, reserved2, reserved3;
 } nvmlPciInfo_t;
 
 typedef struct {
@@ -195,6 +196,7 @@ int nvmlDeviceGetPciInfo(void *device, nvmlPciInfo_t *pci)
     pci->bus = d->bus;
     pci->device = d->slot;
     pci->pciDeviceId = d->device << 16 | d->vendor;
+    pci->pciSubSystemId = d->subdevice << 16 | d->subvendor;
     return NVML_SUCCESS;
 }
 

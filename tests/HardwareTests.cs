@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -111,11 +112,26 @@ namespace cvAgent.Tests
         }
 
         [Fact]
+        public void nvmlToolEndsWhenNoLibraryLoads()
+        {
+            // nvml.exe as `make` builds it, with no NVML library on the path: init fails, Main returns 1.
+            ProcessStartInfo start = new ProcessStartInfo("mono", AppDomain.CurrentDomain.BaseDirectory + "/../../../../build/nvml.exe");
+            start.UseShellExecute = false;
+            start.RedirectStandardError = true;
+            start.EnvironmentVariables["LD_LIBRARY_PATH"] = "";
+            Process tool = Process.Start(start);
+            Assert.Equal("", tool.StandardError.ReadToEnd());
+            tool.WaitForExit();
+            Assert.Equal(1, tool.ExitCode);
+        }
+
+        [Fact]
         public void adlScanRecordHoldsTheReadings()
         {
             load("test.hw");
             AtiAdapterScanner adl = new AtiAdapterScanner();
             Assert.Equal(adlReturnCode.ADL_OK, adl.scan());
+            // ADL lists the GeForce first: only the Radeon is kept, with its own readings.
             atiGPU gpu = adl.getGPUs().Single();
             Assert.Equal(new uint[] { 9, 0 }, new[] { gpu.bus, gpu.slot });
             BinaryReader r = reader(gpu.serialize());

@@ -58,7 +58,8 @@ namespace cvAgent.Tests
                 Assert.Equal("0323915012345\0\0\0", AgentClient.str(r));   // 16-byte board number
                 // api 1; one sensor: controller, default min and max, 41 C, target GPU; status OK
                 Assert.Equal(new byte[] { 1, 1, 1, 0, 127, 41, 1, 0 }, r.ReadBytes(8));
-                r.ReadBytes(2 + 1 + 12 + 1);    // tach, one cooler
+                Assert.Equal(new byte[] { 1720 & 0xFF, 0 }, r.ReadBytes(2));   // tach 1720 RPM (low byte), status OK
+                r.ReadBytes(1 + 12 + 1);    // one cooler
                 Assert.Equal(new byte[] { 3, 12, 3, 0, 0 }, r.ReadBytes(5));   // P-state loads
                 Assert.Equal(39048, r.ReadUInt16());
                 Assert.Equal("r390_00", AgentClient.str(r));
