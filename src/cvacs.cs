@@ -27,9 +27,9 @@ namespace com.ixleria.allerel {
             // Only members of this group may connect to the channel.
             props["authorizedGroup"]  = "System";
 
-            serverChannel = new IpcServerChannel(props, null);
-
             try {
+                // The constructor starts listening, so a port name in use fails here.
+                serverChannel = new IpcServerChannel(props, null);
                 ChannelServices.RegisterChannel(serverChannel, false);
 
                 RemotingConfiguration.RegisterWellKnownServiceType(

@@ -18,6 +18,8 @@ namespace com.ixleria.allerel
             procWatcher = new ProcessWatcher(cvAgent.Name + ".exe");
             procWatcher.ProcessCreated += new ProcessEventHandler(serviceUp);
             procWatcher.ProcessDeleted += new ProcessEventHandler(serviceDown);
+            // The handlers reach the button through the form's handle, so it is made first.
+            IntPtr formHandle = form.Handle;
             procWatcher.Start();
             try
             {
@@ -47,23 +49,36 @@ namespace com.ixleria.allerel
             sc.Refresh();
             // Waits up to five seconds. On timeout the button stays disabled. The listener port is
             // resent on every start.
-            sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(5));
+            try
+            {
+                sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(5));
+            }
+            catch (System.ServiceProcess.TimeoutException) { }
             if (sc.Status == ServiceControllerStatus.Running)
             {            
                 sendPort(listenerPort);
-                startButton.Text = "Stop";
-                startButton.Enabled = true;
+                // Process events arrive on the watcher's thread; the button is changed on the form's.
+                form.BeginInvoke((MethodInvoker)delegate {
+                    startButton.Text = "Stop";
+                    startButton.Enabled = true;
+                });
             }
         }
 
         private void serviceDown(Win32_Process proc)
         {
             sc.Refresh();
-            sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(5));
+            try
+            {
+                sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(5));
+            }
+            catch (System.ServiceProcess.TimeoutException) { }
             if (sc.Status == ServiceControllerStatus.Stopped)
             {
-                startButton.Text = "Start";
-                startButton.Enabled = true;
+                form.BeginInvoke((MethodInvoker)delegate {
+                    startButton.Text = "Start";
+                    startButton.Enabled = true;
+                });
             }
         }
 

@@ -68,6 +68,10 @@ namespace cvAgent.Tests
                 Assert.Equal(11713536u, r.ReadUInt32());
                 Assert.Equal(new byte[] { 0x9A, 1, 0xE9, 2, 0, 0, 0 }, r.ReadBytes(7));  // one clock, 745 MHz; power
                 Assert.Equal(r.BaseStream.Length, r.BaseStream.Position);
+                // A second child finds the port name taken: Initialize logs it and returns, and the process ends.
+                Process second = Process.Start(new ProcessStartInfo(file("cvAgent.exe"), "cvacs") { UseShellExecute = false });
+                Assert.True(second.WaitForExit(10000));
+                Assert.Equal(0, second.ExitCode);
             }
             finally
             {
