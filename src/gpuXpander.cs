@@ -194,15 +194,15 @@ namespace com.ixleria.allerel
         }
 
         /// <summary>
-        /// No write happens when the control is already in the requested state, or when
-        /// notImplemented is requested.
+        /// No write happens when the control is already in the requested state, when
+        /// notImplemented is requested, or on a board without fan control.
         /// </summary>
         internal FanControl updateFanControl(FanControl fanControl)
         {
             if (this.fanControl == fanControl)
                 return fanControl;
 
-            if (fanControl == FanControl.notImplemented)
+            if (fanControl == FanControl.notImplemented || this.fanControl == FanControl.notImplemented)
             {
                 return FanControl.notImplemented;
             }
@@ -229,8 +229,8 @@ namespace com.ixleria.allerel
         }
 
         /// <summary>
-        /// Host interface cards are never chassis. A 0xA09180 0x8780 switch seen as root is also
-        /// excluded, because it is the downstream switch of its board.
+        /// Host interface cards are never chassis. A 0xA09180 or 0xA09190 0x8780 switch seen as
+        /// root is also excluded, because it is the downstream switch of its board.
         /// </summary>
         public static bool isXpander(plxSwitch adapter, bool isRoot)
         {
@@ -238,7 +238,7 @@ namespace com.ixleria.allerel
                 return false;
             Board board = Board.getBoard(adapter.adapterNumber);
             if (board != null) {
-                if (isRoot && board.boardnum == 0xA09180 && adapter.plxChip == 0x8780)
+                if (isRoot && (board.boardnum == 0xA09180 || board.boardnum == 0xA09190) && adapter.plxChip == 0x8780)
                     return false;
                 return true;
             }

@@ -565,10 +565,11 @@ namespace com.ixleria.allerel
                 status = PlxPci_DeviceFind(ref key, numDevice);
                 if (status == plxStatus.ApiSuccess)
                 {
-                    UInt32 device_config = PlxPci_PciRegisterRead(key.bus, key.slot, key.function, (ushort)configHeader.classCode, out status);
+                    plxStatus readStatus;   // its own, so a failed read does not end the loop
+                    UInt32 device_config = PlxPci_PciRegisterRead(key.bus, key.slot, key.function, (ushort)configHeader.classCode, out readStatus);
                     // The top byte of the dword at offset 0x08 is the base class code; 0x03 is a
                     // display controller.
-                    if (status == plxStatus.ApiSuccess && (device_config >> 24) == 0x03)    // device_class 
+                    if (readStatus == plxStatus.ApiSuccess && (device_config >> 24) == 0x03)    // device_class 
                     {
                         pciDevice gPU = new pciDevice(key.bus, key.slot, key.function, device_config);
                         gPU.vendorId = key.VendorId;
@@ -732,6 +733,8 @@ namespace com.ixleria.allerel
                         byte newbusnumber = (byte)(busnum >> 8);
                         getDevices(newbusnumber);
                     }
+                    else
+                        PlxPci_DeviceClose(ref device);
                 }
                 index++;
             }
@@ -847,8 +850,8 @@ namespace com.ixleria.allerel
             }
 
             IntPtr sManager = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
-            // OpenSCManager returns null (IntPtr.Zero) on failure; this check compares against -1.
-            if (sManager == plx.INVALID_HANDLE_VALUE)
+            // OpenSCManager returns null (IntPtr.Zero) on failure.
+            if (sManager == IntPtr.Zero)
                 return exitCode.installFailed;
 
             if (path != null)

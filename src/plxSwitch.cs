@@ -156,7 +156,7 @@ namespace com.ixleria.allerel
             // The fatal-error flag is sampled once here from port 0's Device Status bit 18.
             // getErrors ORs further detections into it later.
             uint dsc = getDeviceStatusAndControl (0);
-            uint fed = (dsc >> (int)deviceStatusAndControl.fatalErrorDetected) & 1; 
+            uint fed = dsc == 0xffffffff ? 0 : (dsc >> (int)deviceStatusAndControl.fatalErrorDetected) & 1;
             fatalErrorDetected = (byte)fed;
         }
         #endregion
@@ -353,6 +353,7 @@ namespace com.ixleria.allerel
             UInt32 portOffset = offset + (UInt32)(ports[portNumber].portProperties.PortNumber * 0x1000);
             uint val = PlxPci_PlxMappedRegisterRead (ref device, portOffset, out rc);
             if (rc != plx.plxStatus.ApiSuccess) {
+                plx.PlxPci_DeviceClose (ref device);
                 return 0xffffffff;
             }
             rc = plx.PlxPci_DeviceClose (ref device);
@@ -387,8 +388,10 @@ namespace com.ixleria.allerel
             }
             UInt32 portOffset = offset + (UInt32)(ports[portNumber].portProperties.PortNumber * 0x1000);
             uint val = PlxPci_PlxMappedRegisterRead (ref device, portOffset, out rc);
-            if (rc != plx.plxStatus.ApiSuccess)
+            if (rc != plx.plxStatus.ApiSuccess) {
+                plx.PlxPci_DeviceClose (ref device);
                 return rc;
+            }
             if (set)
                 val |= (uint)(1 << bitPosition);
             else
@@ -1164,8 +1167,9 @@ namespace com.ixleria.allerel
                     eggTotalBytes = stats.EgressTotalBytes;
                 }
 
-                // A width of 0 means the link is down, and use is reported as 0 without dividing.
-                if (portProperties.LinkWidth == 0) {
+                // A width of 0 means the link is down, and use is reported as 0 without dividing; so
+                // is a pass with no measured interval (the timer never started, or under 1 ms).
+                if (portProperties.LinkWidth == 0 || elapsedMilliseconds == 0) {
                     port.ingressUse = 0;
                     port.egressUse = 0;
                 }
@@ -1680,6 +1684,8 @@ namespace com.ixleria.allerel
 
         void getErrors (port port, int portNumber) {
             uint dsc = getDeviceStatusAndControl (portNumber);
+            // A failed read gives all ones: nothing is counted or written back.
+            if (dsc == 0xffffffff) return;
             // The first call for a port only zeroes the counters, clears the status bits and marks
             // the port as reset. Errors are accumulated from the second call on, so nothing is
             // counted from before monitoring began.

@@ -215,6 +215,7 @@ namespace cvAgent.Tests
             Assert.Equal(0x11, x[0].getFanStatus());
             Assert.Equal(FanControl.auto, x[0].updateFanControl(FanControl.auto));
             Assert.Equal(new uint[] { 0x20000, 0x21 }, new[] { register(s, 0x60c), register(s, 0x628) });
+            Assert.Equal(FanControl.notImplemented, x[3].updateFanControl(FanControl.full));  // a board with no fan control
         }
 
         [Fact]
@@ -235,6 +236,9 @@ namespace cvAgent.Tests
             // Over 0x8700 correctable errors are the hardware's: 0xff rx errors, the status (both kept), 2 TLPs, 1 DLLP.
             Assert.Equal(new uint[] { 259, 1, 1 }, counts(s8780, 0));
             pass();  // the status written back was cleared and the counters reset on read: each detection is counted once
+            Assert.Equal(new uint[] { 1, 1, 1, 256, 1, 1 }, counts(s, 2).Concat(counts(s8780, 0)));
+            load("none.hw");  // no description: the switches no longer answer, and a failed read (all ones) counts nothing
+            pass();
             Assert.Equal(new uint[] { 1, 1, 1, 256, 1, 1 }, counts(s, 2).Concat(counts(s8780, 0)));
         }
 
@@ -262,6 +266,11 @@ namespace cvAgent.Tests
                 Assert.InRange(s.ports[i].ingressUse, use * 0.97, use * 1.03);
                 Assert.InRange(s.ports[i].egressUse, use * 1.94, use * 2.06);
             }
+            // A pass right after a timer starts has no measured interval: no use, and no division by it.
+            plxSwitch.perfTimer timer = new plxSwitch.perfTimer(s.ports[0]);
+            timer.getStats();
+            timer.stop();
+            Assert.Equal(0, s.ports[0].ingressUse);
         }
 
         [Fact]
@@ -272,6 +281,8 @@ namespace cvAgent.Tests
             Assert.Equal(new[] { true, false }, new[] { gpuXpander.isHIC(hic), gpuXpander.isXpander(hic, false) });
             // A 0xA09180's 8780, behind port 4 of its 8796, is a chassis switch but not a chassis of its own.
             Assert.Equal(new[] { true, false, true }, new[] { gpuXpander.isXpander(second, false), gpuXpander.isXpander(second, true), gpuXpander.isXpander(primary, true) });
+            second.adapterNumber = 0xA09190;  // so is a 0xA09190's
+            Assert.False(gpuXpander.isXpander(second, true));
             Assert.Equal(new[] { false, true }, primary.ports.Select(p => gpuXpander.hasDownstreamSwitch(primary, p)));
             gpuXpander x = new gpuXpander(primary);
             x.downStreamSwitch = chip(0x8748);  // another board's: refused
