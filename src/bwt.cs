@@ -156,101 +156,115 @@ namespace com.ixleria.allerel
                 return 0.0f;
             }
 			
-            // Allocate events and start the timer
+            // Allocate events and start the timer; what is made from here on is released in the
+            // finally block, whichever way the test ends.
             CUevent start = new CUevent();
-            res = CUDADriver.cuEventCreate(ref start, 0 /* flags */);
-            if (res != CUResult.SUCCESS)
-            {
-                logMessage("cuEventCreate failed", res);
-                return 0.0f;
-            }
-
             CUevent stop = new CUevent();
-            res = CUDADriver.cuEventCreate(ref stop, 0 /* flags */);
-            if (res != CUResult.SUCCESS)
-            {
-                logMessage("cuEventCreate failed", res);
-                return 0.0f;
-            }
-
-            // allocate host memory
-            byte[] h_idata = new byte[memSize];
-            uint bytes = (uint) h_idata.Length;
             CUdeviceptr deviceAddress = new CUdeviceptr();
-            deviceAddress.Pointer = (uint) cuDevice.Pointer;
-
-            // allocate device memory
-            res = CUDADriver.cuMemAlloc(ref deviceAddress, bytes);
-            if (res != CUResult.SUCCESS)
+            try
             {
-                logMessage("unable to allocate memory on CUDA device 0", res);
-                return 0.0f;
-            }
-
-            res = CUDADriver.cuMemsetD8(deviceAddress, 0xff, bytes);
-            if (res != CUResult.SUCCESS)
-            {
-                logMessage("unable to initialize CUDA device memory", res);
-                return 0.0f;
-            }
-
-            // copy host memory to device
-            CUstream stream = new CUstream();
-            res = CUDADriver.cuEventRecord(start, stream);
-            if (res != CUResult.SUCCESS)
-            {
-                logMessage("cuEventRecord failed", res);
-                return 0.0f;
-            }
-
-            // Synchronous copies, so each one has finished before the next is issued.
-            for (int i = 0; i < MEMCOPY_ITERATIONS; i++)
-            {
-                res = CUDADriver.cuMemcpyHtoD(deviceAddress, h_idata, bytes);
+                res = CUDADriver.cuEventCreate(ref start, 0 /* flags */);
                 if (res != CUResult.SUCCESS)
                 {
-                    logMessage("copy host to device failed", res);
+                    logMessage("cuEventCreate failed", res);
                     return 0.0f;
                 }
-            }
 
-            res = CUDADriver.cuEventRecord(stop, stream);
-            if (res != CUResult.SUCCESS)
+                res = CUDADriver.cuEventCreate(ref stop, 0 /* flags */);
+                if (res != CUResult.SUCCESS)
+                {
+                    logMessage("cuEventCreate failed", res);
+                    return 0.0f;
+                }
+
+                // allocate host memory
+                byte[] h_idata = new byte[memSize];
+                uint bytes = (uint) h_idata.Length;
+                deviceAddress.Pointer = (uint) cuDevice.Pointer;
+
+                // allocate device memory
+                res = CUDADriver.cuMemAlloc(ref deviceAddress, bytes);
+                if (res != CUResult.SUCCESS)
+                {
+                    logMessage("unable to allocate memory on CUDA device 0", res);
+                    return 0.0f;
+                }
+
+                res = CUDADriver.cuMemsetD8(deviceAddress, 0xff, bytes);
+                if (res != CUResult.SUCCESS)
+                {
+                    logMessage("unable to initialize CUDA device memory", res);
+                    return 0.0f;
+                }
+
+                // copy host memory to device
+                CUstream stream = new CUstream();
+                res = CUDADriver.cuEventRecord(start, stream);
+                if (res != CUResult.SUCCESS)
+                {
+                    logMessage("cuEventRecord failed", res);
+                    return 0.0f;
+                }
+
+                // Synchronous copies, so each one has finished before the next is issued.
+                for (int i = 0; i < MEMCOPY_ITERATIONS; i++)
+                {
+                    res = CUDADriver.cuMemcpyHtoD(deviceAddress, h_idata, bytes);
+                    if (res != CUResult.SUCCESS)
+                    {
+                        logMessage("copy host to device failed", res);
+                        return 0.0f;
+                    }
+                }
+
+                res = CUDADriver.cuEventRecord(stop, stream);
+                if (res != CUResult.SUCCESS)
+                {
+                    logMessage("cuEventRecord failed", res);
+                    return 0.0f;
+                }
+
+                // Wait until the stop event completes
+                CUDADriver.cuEventSynchronize(stop);
+                res = CUDADriver.cuEventElapsedTime(ref elapsedTimeInMs, start, stop);
+                if (res != CUResult.SUCCESS)
+                {
+                    logMessage("unable to determine elapsed time", res);
+                    return 0.0f;
+                }
+
+                // calc bandwidth in MB/s
+                bandwidthInMBs = (1000.0f * (float)(memSize) * (float)(MEMCOPY_ITERATIONS)) / (elapsedTimeInMs * (float)(1 << 20));
+
+                return bandwidthInMBs;
+            }
+            finally
             {
-                logMessage("cuEventRecord failed", res);
-                return 0.0f;
+                // clean up memory
+                res = start.Pointer == IntPtr.Zero ? CUResult.SUCCESS : CUDADriver.cuEventDestroy(start);
+                if (res != CUResult.SUCCESS)
+                {
+                    logMessage("cuEventDestroy failed", res);
+                }
+
+                res = stop.Pointer == IntPtr.Zero ? CUResult.SUCCESS : CUDADriver.cuEventDestroy(stop);
+                if (res != CUResult.SUCCESS)
+                {
+                    logMessage("cuEventDestroy failed", res);
+                }
+
+                res = deviceAddress.Pointer == 0 ? CUResult.SUCCESS : CUDADriver.cuMemFree(deviceAddress);
+                if (res != CUResult.SUCCESS)
+                {
+                    logMessage("cuMemFree failed", res);
+                }
+
+                res = CUDADriver.cuCtxDestroy(pctx);
+                if (res != CUResult.SUCCESS)
+                {
+                    logMessage("cuCtxDestroy failed", res);
+                }
             }
-
-            res = CUDADriver.cuEventElapsedTime(ref elapsedTimeInMs, start, stop);
-            if (res != CUResult.SUCCESS)
-            {
-                logMessage("unable to determine elapsed time", res);
-                return 0.0f;
-            }
-
-            // calc bandwidth in MB/s
-            bandwidthInMBs = (1000.0f * (float)(memSize) * (float)(MEMCOPY_ITERATIONS)) / (elapsedTimeInMs * (float)(1 << 20));
-
-            // clean up memory
-            res = CUDADriver.cuEventDestroy(start);
-            if (res != CUResult.SUCCESS)
-            {
-                logMessage("cuEventDestroy failed", res);
-            }
-
-            res = CUDADriver.cuEventDestroy(stop);
-            if (res != CUResult.SUCCESS)
-            {
-                logMessage("cuEventDestroy failed", res);
-            }
-
-            res = CUDADriver.cuMemFree(deviceAddress);
-            if (res != CUResult.SUCCESS)
-            {
-                logMessage("cuMemFree failed", res);
-            }
-
-            return bandwidthInMBs;
         }
 
         private static void logMessage(string msg, CUResult result)

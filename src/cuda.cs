@@ -198,12 +198,11 @@ namespace com.ixleria.allerel {
             try {
                 CUResult res = CUDADriver.cuDriverGetVersion(ref driverVersion);
 
-                TimeSpan startTimespan = DateTime.Now.TimeOfDay;
+                Stopwatch initTimer = Stopwatch.StartNew();
                 res = CUDADriver.cuInit(0);
-                TimeSpan stopTimespan = DateTime.Now.TimeOfDay;
-                // Measured from the time of day, so a run across midnight gives a negative value
-                // and does not trigger the check.
-                int durationMilis = (int)(stopTimespan.TotalMilliseconds - startTimespan.TotalMilliseconds);
+                initTimer.Stop();
+                // Measured on a monotonic timer, so midnight or a clock change does not skew it.
+                int durationMilis = (int)initTimer.ElapsedMilliseconds;
 
                 if (durationMilis > 4000) {
                     cvAgent.eventLog.WriteEntry("NVIDIA CUDA Initialization took too long (over "+ durationMilis/1000 +" seconds). CUDA will be disabled.", EventLogEntryType.Warning);
@@ -321,12 +320,12 @@ namespace com.ixleria.allerel {
             // the code that runs the test.
             Thread.BeginThreadAffinity();
             ulong affinityMask = affinityMask1;
-            // Checks run in order, so with 4 processors every bus at 64 or above gets mask2; the
-            // later branches are never reached.
+            // Checks run in order, highest bus first: with 4 processors each quarter of the buses
+            // gets its own processor's mask.
             if      (processors == 2 && device.bus >= 128)                  affinityMask = affinityMask2;
-            else if (processors == 4 && device.bus >=  64)                  affinityMask = affinityMask2;
+            else if (processors == 4 && device.bus >= 192)                  affinityMask = affinityMask4;
             else if (processors == 4 && device.bus >= 128)                  affinityMask = affinityMask3;
-            else if (processors == 4 && device.bus >= 192)                  affinityMask = affinityMask3;
+            else if (processors == 4 && device.bus >=  64)                  affinityMask = affinityMask2;
                                            
             if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
                 int currThread = GetCurrentThreadId();
@@ -361,10 +360,10 @@ namespace com.ixleria.allerel {
                     }
                 }
                 catch (CUDAException ex) {
-                    cvAgent.writeEventLogOnce("bwt exception on device "+ device +": "+ ex.CUDAError + " " + ex.StackTrace, EventLogEntryType.Warning);
+                    cvAgent.writeEventLogOnce("bwt exception on device "+ deviceNumber +": "+ ex.CUDAError + " " + ex.StackTrace, EventLogEntryType.Warning);
                 }
                 catch (Exception ex) {
-                    cvAgent.writeEventLogOnce("bwt exception on device "+ device +": "+ ex.Message, EventLogEntryType.Warning);
+                    cvAgent.writeEventLogOnce("bwt exception on device "+ deviceNumber +": "+ ex.Message, EventLogEntryType.Warning);
                 }
                 Thread.EndThreadAffinity();
             }

@@ -186,12 +186,20 @@ namespace GASS.CUDA {
             return Native.cuCtxCreate_v2(ref pctx.Pointer, flags, dev.Pointer);
         }
 
+        public static CUResult cuCtxDestroy(CUcontext ctx) {
+            return Native.cuCtxDestroy_v2(ctx.Pointer);
+        }
+
         public static CUResult cuEventCreate(ref CUevent phEvent, uint flags) {
             return Native.cuEventCreate(ref phEvent.Pointer, flags);
         }
 
         public static CUResult cuEventRecord(CUevent hEvent, CUstream hStream) {
             return Native.cuEventRecord(hEvent.Pointer, hStream.Pointer);
+        }
+
+        public static CUResult cuEventSynchronize(CUevent hEvent) {
+            return Native.cuEventSynchronize(hEvent.Pointer);
         }
 
         public static CUResult cuEventElapsedTime(ref float pMilliseconds, CUevent hStart, CUevent hEnd) {
