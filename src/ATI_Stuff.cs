@@ -468,9 +468,9 @@ namespace com.ixleria.allerel
                 // Reads back the array that ADL wrote into AdapterBuffer; the struct passed in
                 // only supplied its size and initial contents.
                 AdaptersWindows = (ADLAdapterInfoArrayWindows)Marshal.PtrToStructure(AdapterBuffer, AdaptersWindows.GetType());
-                // Only entries below the reported adapter count are examined, and entries from
-                // other vendors are skipped.
-                for (int i = 0; i < NumberOfAdapters; i++)
+                // Only entries below the reported adapter count, and within the buffer's
+                // ADL_MAX_ADAPTERS records, are examined; entries from other vendors are skipped.
+                for (int i = 0; i < Math.Min(NumberOfAdapters, ADL_MAX_ADAPTERS); i++)
                     if (AdaptersWindows.ADLAdapterInfo[i].VendorID == PCI_VENDOR_ID_WINDOWS)
                     {
                         atiGPUs.Add(new atiGPU(AdaptersWindows.ADLAdapterInfo[i]));
@@ -484,7 +484,7 @@ namespace com.ixleria.allerel
                 result = getAdapterInfo(AdaptersLinux);
                 if (result != adlReturnCode.ADL_OK) return result;
                 AdaptersLinux = (ADLAdapterInfoArrayLinux)Marshal.PtrToStructure(AdapterBuffer, AdaptersLinux.GetType());
-                for (int i = 0; i < NumberOfAdapters; i++)
+                for (int i = 0; i < Math.Min(NumberOfAdapters, ADL_MAX_ADAPTERS); i++)
                     if (AdaptersLinux.ADLAdapterInfo[i].VendorID == PCI_VENDOR_ID_LINUX)
                     {
                         atiGPUs.Add(new atiGPU(AdaptersLinux.ADLAdapterInfo[i]));

@@ -139,6 +139,12 @@ namespace cvAgent.Tests
             Assert.Equal(new byte[] { 3, 0 }, r.ReadBytes(2));  // api 3, 0 % busy
             Assert.Equal(30000, r.ReadInt32());  // 300 MHz engine clock in 10 kHz
             Assert.Equal(new byte[] { 0, 38, 0, 22, 0 }, r.ReadBytes(5));  // status; 38.5 C, status; fan 22 %, status
+            // More adapters than the buffer's 40 records: the records it holds are read.
+            File.WriteAllLines(AppDomain.CurrentDomain.BaseDirectory + "/data/many.hw", Enumerable.Range(1, 41)
+                .Select(b => "device " + b.ToString("x2") + ":00.0 vendor=0x1002 device=0x67df class=0x030000"));
+            load("many.hw");
+            Assert.Equal(adlReturnCode.ADL_OK, adl.scan());
+            Assert.Equal(40, adl.getGPUs().Length);
         }
 
         [Fact]
