@@ -114,7 +114,7 @@ namespace com.ixleria.allerel
         *
         *****************************************************************************/
         [StructLayout(LayoutKind.Sequential, Pack = 4)]
-        internal struct deviceKey
+        unsafe internal struct deviceKey
         {
             internal UInt32 IsValidTag;
             internal byte domain;
@@ -136,13 +136,7 @@ namespace com.ixleria.allerel
             internal byte NTPortType;
             internal byte NTPortNum;
             internal byte DeviceMode;
-            internal b ApiInternal;
-            [System.Runtime.CompilerServices.UnsafeValueType]
-            [StructLayout(LayoutKind.Sequential, Size = 8)]
-            public struct b
-            {
-                public UInt32 FixedElementField;
-            }
+            internal fixed UInt32 ApiInternal[2];
 
             public override string ToString()
             {
@@ -171,41 +165,16 @@ namespace com.ixleria.allerel
         *
         *****************************************************************************/
         [StructLayout(LayoutKind.Sequential, Pack = 4)]
-        internal struct deviceObject
+        unsafe internal struct deviceObject
         {
             internal UInt32 IsValidTag;
             internal deviceKey Key;
             internal IntPtr hDevice;
-            internal c PciBar;
-            internal d PciBarVa;
-            internal f BarMapRef;
+            internal fixed byte PciBar[192];
+            internal fixed UInt64 PciBarVa[6];
+            internal fixed byte BarMapRef[6];
             internal plxPhysicalMem CommonBuffer;
-            internal g Reserved;
-
-            [System.Runtime.CompilerServices.UnsafeValueType]
-            [StructLayout(LayoutKind.Sequential, Size = 192)]
-            public struct c
-            {
-                public byte FixedElementField;
-            }
-            [System.Runtime.CompilerServices.UnsafeValueType]
-            [StructLayout(LayoutKind.Sequential, Size = 48)]
-            public struct d
-            {
-                public UInt64 FixedElementField;
-            }
-            [System.Runtime.CompilerServices.UnsafeValueType]
-            [StructLayout(LayoutKind.Sequential, Size = 6)]
-            public struct f
-            {
-                public byte FixedElementField;
-            }
-            [System.Runtime.CompilerServices.UnsafeValueType]
-            [StructLayout(LayoutKind.Sequential, Size = 32)]
-            public struct g
-            {
-                public UInt32 FixedElementField;
-            }
+            internal fixed UInt32 Reserved[8];
         }
 
         internal enum portType : byte
@@ -362,14 +331,10 @@ namespace com.ixleria.allerel
             // a runaway scan.
             for (ushort i = 0; i < 255*255 && status == plxStatus.ApiSuccess; i++)
             {
-                int since_the_prologue = 255;
-                byte InvalidBusByte = (byte)since_the_prologue;
-                key.Revision = (byte)since_the_prologue;
-                key.bus= key.slot= key.function= InvalidBusByte;
-                int since_the_prologue1 = 65535;
-                ushort InvalidShort = (ushort)since_the_prologue1;
-                key.SubDeviceId = (ushort)since_the_prologue1;
-                key.DeviceId = key.SubVendorId = InvalidShort;
+                key.Revision = 255;
+                key.bus= key.slot= key.function= 255;
+                key.SubDeviceId = 65535;
+                key.DeviceId = key.SubVendorId = 65535;
                 key.VendorId = 65535;  // Don't qualify the find
 
                 status = PlxPci_DeviceFind(ref key, i);
@@ -381,7 +346,7 @@ namespace com.ixleria.allerel
                 // Bit 16 of the dword at offset 0x0C is the low bit of the header type byte; 1
                 // marks a type 1 (PCI-to-PCI bridge) header.
                 byte type = (byte)((pciData >> 16) & 0x1);
-                if (type == (byte)1)
+                if (type == 1)
                 {
                     bridge transparentBridge = new bridge();
 
@@ -421,14 +386,10 @@ namespace com.ixleria.allerel
             // devices".
             for (ushort busnum = 0; busnum < 128 && status == plxStatus.ApiSuccess; busnum++)
             {
-                int since_the_prologue = 255;
-                byte InvalidBusByte = (byte)since_the_prologue;
-                key.Revision = (byte)since_the_prologue;
-                key.bus = key.slot = key.function = InvalidBusByte;
-                int since_the_prologue1 = 65535;
-                ushort InvalidShort = (ushort)since_the_prologue1;
-                key.SubDeviceId = (ushort)since_the_prologue1;
-                key.DeviceId = key.SubVendorId = InvalidShort;
+                key.Revision = 255;
+                key.bus = key.slot = key.function = 255;
+                key.SubDeviceId = 65535;
+                key.DeviceId = key.SubVendorId = 65535;
                 key.VendorId = (ushort)pciVendorID.plx;
                 status = PlxPci_DeviceFind(ref key, busnum);
                 if (status == plxStatus.ApiSuccess)
@@ -439,10 +400,10 @@ namespace com.ixleria.allerel
                         // The low byte of the bus-number register is the primary bus, which for a
                         // switch port equals the parent switch's internal bus. On a read failure
                         // the result is 0x00FFFFFF, whose low byte 0xFF matches no real switch.
-                        byte foo = (byte)getBusNumber(device);   // New secondary for cascades!
+                        byte primaryBus = (byte)getBusNumber(device);   // New secondary for cascades!
                         plxSwitch parentSwitch = null;
                         foreach (plxSwitch ad in adapters)
-                            if (ad != null && ad.internalBus == foo)
+                            if (ad != null && ad.internalBus == primaryBus)
                                 parentSwitch = ad;
 
                         portProp prop = new portProp();
@@ -493,14 +454,10 @@ namespace com.ixleria.allerel
 
 
             // Now find the PLX Host Interface
-            int ia = 255;
-            byte IIBus_ = (byte)ia;
-            key.Revision = (byte)ia;
-            key.bus = key.slot = key.function = IIBus_;
-            int ia1 = 65535;
-            ushort IIShort_ = (ushort)ia1;
-            key.SubDeviceId = (ushort)ia1;
-            key.SubVendorId =  IIShort_;
+            key.Revision = 255;
+            key.bus = key.slot = key.function = 255;
+            key.SubDeviceId = 65535;
+            key.SubVendorId =  65535;
             key.VendorId = (ushort)pciVendorID.ti;
             key.DeviceId = (ushort)pciDeviceID.xio2000;
             // Looks up only the first TI XIO2000 bridge (index 0); the wildcard fields are reset
@@ -554,13 +511,10 @@ namespace com.ixleria.allerel
             ushort numDevice = 0;
             while (status == plxStatus.ApiSuccess)
             {
-                int noaddress = 255;
-                byte InvalidBusByte = (byte)noaddress;
-                key.Revision = (byte)noaddress;
-                key.bus = key.slot = key.function = InvalidBusByte;
-                int noaddress1 = 65535;
-                key.SubDeviceId = (ushort)noaddress1;
-                key.DeviceId = key.SubVendorId = (ushort)noaddress1;
+                key.Revision = 255;
+                key.bus = key.slot = key.function = 255;
+                key.SubDeviceId = 65535;
+                key.DeviceId = key.SubVendorId = 65535;
                 key.VendorId = (ushort)vendorId;
                 status = PlxPci_DeviceFind(ref key, numDevice);
                 if (status == plxStatus.ApiSuccess)
@@ -571,10 +525,10 @@ namespace com.ixleria.allerel
                     // display controller.
                     if (readStatus == plxStatus.ApiSuccess && (device_config >> 24) == 0x03)    // device_class 
                     {
-                        pciDevice gPU = new pciDevice(key.bus, key.slot, key.function, device_config);
-                        gPU.vendorId = key.VendorId;
-                        gPU.deviceId = key.DeviceId;
-                        gpuDevices.Add(gPU);
+                        pciDevice gpu = new pciDevice(key.bus, key.slot, key.function, device_config);
+                        gpu.vendorId = key.VendorId;
+                        gpu.deviceId = key.DeviceId;
+                        gpuDevices.Add(gpu);
                     }
                 }
 
@@ -692,14 +646,10 @@ namespace com.ixleria.allerel
                 lastKey = key;
                 key = new deviceKey();
                 key.bus = busNumber;
-                int since_the_prologue = 255;
-                byte InvalidBusByte = (byte)since_the_prologue;
-                key.Revision = (byte)since_the_prologue;
-                key.slot = key.function = InvalidBusByte;
-                int since_the_prologue1 = 65535;
-                ushort InvalidShort = (ushort)since_the_prologue1;
-                key.SubDeviceId = (ushort)since_the_prologue1;
-                key.DeviceId = key.VendorId = key.SubVendorId = InvalidShort;
+                key.Revision = 255;
+                key.slot = key.function = 255;
+                key.SubDeviceId = 65535;
+                key.DeviceId = key.VendorId = key.SubVendorId = 65535;
 
                 // index counts matches restricted to key.bus, so it walks the functions on this
                 // bus only.
@@ -823,7 +773,7 @@ namespace com.ixleria.allerel
         internal static UInt32 getBusNumber(deviceObject device)
         {
             plxStatus stat;
-            UInt32 busnum = PlxPci_PciRegisterReadFast(ref device, (ushort)0x18, out stat);
+            UInt32 busnum = PlxPci_PciRegisterReadFast(ref device, (ushort)configHeader.busNumber, out stat);
 
             // The 0x00FFFFFF sentinel has 0xFF in every bus byte, an address that no real switch
             // matches.
@@ -855,7 +805,7 @@ namespace com.ixleria.allerel
                 return exitCode.installFailed;
 
             if (path != null)
-                PathName = @path + @"\" + ServiceName + ".sys";
+                PathName = path + @"\" + ServiceName + ".sys";
 
             IntPtr mHandle = CreateService(sManager, ServiceName, DisplayName,
                 SC_MANAGER_ALL_ACCESS, ServiceType, StartMode, ErrorControl,
@@ -921,8 +871,7 @@ namespace com.ixleria.allerel
         /// </summary>
         internal static bool isServiceUp()
         {
-            bool isUp = (startService() == exitCode.good);
-            return isUp;
+            return startService() == exitCode.good;
         }
         public static ServiceController getServiceController()
         {
