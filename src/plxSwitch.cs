@@ -170,17 +170,17 @@ namespace com.ixleria.allerel
 
         public uint getDeviceID ()
         {
-            return (uint)deviceKey.DeviceId;
+            return deviceKey.DeviceId;
         }
 
         public uint getBoardRevision ()
         {
-            return (uint)boardRevision;
+            return boardRevision;
         }
 
         public uint getEepromRevision ()
         {
-            return (uint)eepromRevision;
+            return eepromRevision;
         }
 
         public uint getSerialNumber ()
@@ -311,13 +311,13 @@ namespace com.ixleria.allerel
                 plxChip == 0x8696)     // PLX8696
             {
                 // These chips read the index directly from GPIO bits 0-2, giving 0-7.
-                return (UInt32)(boardIndex & 7);
+                return boardIndex & 7;
             }
             else if (plxChip == 0x8780 || plxChip == 0x8796) {  // PLX8780, PLX8796
                 // On these chips only two index bits are read, and bit 2 is always set, so the
                 // index is 4-7.
                 uint di = (boardIndex & 3);
-                return di | (uint)4;
+                return di | 4;
             }
             else if (plxChip == 0x8624) {
                 // For the 8624, bits 2-3 give index bits 0-1 and bit 7 gives index bit 2. For
@@ -329,7 +329,7 @@ namespace com.ixleria.allerel
             else if (plxChip == 0x8748 || plxChip == 0x8747) {
                 // Here the index comes from bits 1-2, with bit 2 of the result always set.
                 uint di = (boardIndex >> 1) & 3;
-                return di | (uint)4;
+                return di | 4;
             }
             else {
                 // Chips not listed get 7.
@@ -416,11 +416,11 @@ namespace com.ixleria.allerel
             ports[portCount].deviceKey = device.Key;
             ports[portCount].portType = portProp.PortType;
             // Bus numbers come packed: primary in bits 0-7, secondary in bits 8-15 and subordinate
-            // in bits 16-23. The last shift uses MAX_PORTS only for its value of 16.
+            // in bits 16-23.
             uint buses = plx.getBusNumber (device);
             ports[portCount].primaryBus = (byte)(buses);
             ports[portCount].secondaryBus = (byte)(buses >> 8);
-            ports[portCount].subordinateBus = (byte)(buses >> MAX_PORTS);
+            ports[portCount].subordinateBus = (byte)(buses >> 16);
             ports[portCount].portProperties = portProp;
             return portCount += 1;
         }
@@ -608,10 +608,10 @@ namespace com.ixleria.allerel
             else {
                 control &= 0xfffffffe;
             }
-            // This changes only the cached image, at 548 (0x224, port configuration), and adds the
-            // entry if it is missing. The board keeps its old value until eepromWrite runs and the
-            // device reloads its configuration.
-            rom.setValue (portNumber, 548, control);
+            // This changes only the cached image, at the port configuration register, and adds
+            // the entry if it is missing. The board keeps its old value until eepromWrite runs and
+            // the device reloads its configuration.
+            rom.setValue (portNumber, (ushort)registers.portConfiguration, control);
             return true;
         }
         #endregion
@@ -648,7 +648,7 @@ namespace com.ixleria.allerel
                 // The regrow at i == 1 discards word 0, and the high byte of word 0 may hold other
                 // bits. Rewriting it on every pass leaves exactly 0x5A, the signature that getData
                 // also emits.
-                data[0] = (UInt16)0x5a; // validity signature
+                data[0] = 0x5a; // validity signature
             }
             if (rc == plx.plxStatus.ApiSuccess) {
                 // The cached image is replaced only when the whole read succeeded. After a partial
@@ -749,7 +749,7 @@ namespace com.ixleria.allerel
             return plxRegisterRead (portNumber, (UInt32)registers.badTLPCount);
         }
 
-        internal plx.plxStatus resetBadTPLCount (int portNumber)
+        internal plx.plxStatus resetBadTLPCount (int portNumber)
         {
             return plxRegisterWrite (portNumber, (UInt32)registers.badTLPCount, 0);
         }
@@ -1149,7 +1149,7 @@ namespace com.ixleria.allerel
                 port.portProperties.LinkWidth = portProperties.LinkWidth;
                 
                 UInt64 ingTotalBytes = 0;
-                UInt64 eggTotalBytes = 0;
+                UInt64 egrTotalBytes = 0;
 
                 // The native statistics layout differs by OS, and only the Windows and Unix
                 // platforms fill the totals. On any other platform both totals stay 0.
@@ -1157,14 +1157,14 @@ namespace com.ixleria.allerel
                     perfStatsWindows stats = new perfStatsWindows ();
                     rc = PlxPci_PerformanceCalcStatistics (ref perf, ref stats, elapsedMilliseconds);
                     ingTotalBytes = stats.IngressTotalBytes;
-                    eggTotalBytes = stats.EgressTotalBytes;
+                    egrTotalBytes = stats.EgressTotalBytes;
                 }
 
                 if (Environment.OSVersion.Platform == PlatformID.Unix) {
                     perfStatsLinux stats = new perfStatsLinux ();
                     rc = PlxPci_PerformanceCalcStatistics (ref perf, ref stats, elapsedMilliseconds);
                     ingTotalBytes = stats.IngressTotalBytes;
-                    eggTotalBytes = stats.EgressTotalBytes;
+                    egrTotalBytes = stats.EgressTotalBytes;
                 }
 
                 // A width of 0 means the link is down, and use is reported as 0 without dividing; so
@@ -1191,14 +1191,14 @@ namespace com.ixleria.allerel
                     UInt64 rateCalc = bitRate * portProperties.LinkWidth;
                     UInt64 utilCalc = (ingTotalBytes * 8 * 1000) / elapsedMilliseconds;
                     port.ingressUse = (UInt16)(utilCalc / rateCalc);
-                    utilCalc = (eggTotalBytes * 8 * 1000) / elapsedMilliseconds;
+                    utilCalc = (egrTotalBytes * 8 * 1000) / elapsedMilliseconds;
                     port.egressUse = (UInt16)(utilCalc / rateCalc);
                 }
 
                 // The running totals add this interval's bytes. The stopwatch is restarted
                 // afterward, so each call measures only the time since the previous call.
                 port.ingressTotalBytes += ingTotalBytes;
-                port.egressTotalBytes += eggTotalBytes;
+                port.egressTotalBytes += egrTotalBytes;
 
                 stopwatch.Reset ();
                 stopwatch.Start ();
@@ -1262,7 +1262,7 @@ namespace com.ixleria.allerel
                        port = 0x14 + (port & 0x03);
                     }
                     else if ((port & 0x20) == 0x20) { //pu1e*
-                       port = MAX_PORTS + (port & 0x03);
+                       port = 0x10 + (port & 0x03);
                     }
                     else if ((port & 0x18) == 0x18) { // d*e*
                        port = 0x0c + (port & 0x03);
@@ -1283,10 +1283,9 @@ namespace com.ixleria.allerel
                     ushort addr = (ushort)(data[i] & 0x3ff);
                     addr <<= 2;
                     reg.address = addr;
-                    // MAX_PORTS is used here only as the shift of 16 that joins the two value
-                    // halves. Changing MAX_PORTS would corrupt every parsed value. For example,
-                    // words 0x7870 and 0x00A0 give 0x00A07870.
-                    uint value = ((uint)data[i + 2] << MAX_PORTS) | data[i + 1];
+                    // The high half comes after the low half. For example, words 0x7870 and 0x00A0
+                    // give 0x00A07870.
+                    uint value = ((uint)data[i + 2] << 16) | data[i + 1];
                     reg.value = value;
                     table[j] = reg;
                 }
@@ -1308,14 +1307,14 @@ namespace com.ixleria.allerel
                     if (port >= 0x14 && port <= 0x17) { // pu0e*
                         port = 0x28 | (port-0x14);
                     }
-                    else if (port >= MAX_PORTS && port <= 0x13) { // pu1e*
-                        port = 0x20 | (port-MAX_PORTS);
+                    else if (port >= 0x10 && port <= 0x13) { // pu1e*
+                        port = 0x20 | (port-0x10);
                     }
                     else if (port >= 0xc && port <= 0xf) { // d*e*
                         port = 0x18 | (port-0xC);
                     }
                     else if (port >= 0x8 && port <= 0xc) { // pu1
-                        port = (MAX_PORTS |(port-0x8));
+                        port = (0x10 |(port-0x8));
                     }
                     else if (port >= 0x4 && port <= 0x7) { // pu0, d*
                         port = 8 | (port-4);
@@ -1324,9 +1323,8 @@ namespace com.ixleria.allerel
                     ushort addr = (ushort)(reg.address >> 2);
                     data[i] |= addr;
                     data[i + 1] = (ushort)reg.value;
-                    // This is the inverse of the constructor's join. The shift is again the
-                    // literal 16 carried by MAX_PORTS.
-                    data[i + 2] = (ushort)(reg.value >> MAX_PORTS);
+                    // This is the inverse of the constructor's join.
+                    data[i + 2] = (ushort)(reg.value >> 16);
                 }
                 return data;
             }
@@ -1376,7 +1374,7 @@ namespace com.ixleria.allerel
                     byte bRevInternal = getBoardRev (data);
                     byte eRevInternal = getEepromRev (data);
                     if (bRevInternal == bRev) {
-                        result[i++] = (byte)eRevInternal;
+                        result[i++] = eRevInternal;
                     }
                 }
                 if (i == 0) {
@@ -1733,7 +1731,7 @@ namespace com.ixleria.allerel
                 setDeviceStatusAndControl (portNumber, dsc | errorReportingBitMask);
                 if (plxChip > 0x8700) {
                     resetRxErrorCount (portNumber);
-                    resetBadTPLCount (portNumber);
+                    resetBadTLPCount (portNumber);
                     resetBadDLLPCount (portNumber);
                     resetCorrectableErrorStatus (portNumber);
                 }
