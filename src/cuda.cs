@@ -261,8 +261,8 @@ namespace com.ixleria.allerel {
                 cudaStatus = status.DLL_NOT_FOUND;
             }
             catch (CUDAException ex) {
-                // Error code 999 is left out of the event log on purpose.
-                if (ex.CUDAError != (CUResult)999)
+                // UNKNOWN is left out of the event log on purpose.
+                if (ex.CUDAError != CUResult.UNKNOWN)
                   cvAgent.writeEventLogOnce("CUDA exception: "+ ex.CUDAError, EventLogEntryType.Warning);
             }
             catch (Exception ex) {
@@ -397,7 +397,7 @@ namespace com.ixleria.allerel {
                 // These single-byte writes have no bound check, unlike the put helpers.
                 bites[index++] = (byte)device.device.ComputeCapability.Major;
                 bites[index++] = (byte)device.device.ComputeCapability.Minor;
-                putUint((uint)device.totalMemory);
+                putUint(device.totalMemory);
                 bites[index++] = (byte)device.multiProcessorCount;
                 // MB/s values are cut to 16 bits, so anything above 65535 wraps around.
                 putUshort((ushort)device.bwtResult);

@@ -99,7 +99,7 @@ namespace com.ixleria.allerel {
 			getMemoryInfo();
 			getVenturaState();
 			getVenturaPowerReading();
-			GetClocks();
+			getClocks();
 		}
 
 		private void getBusAndSlot() {
@@ -207,8 +207,7 @@ namespace com.ixleria.allerel {
 			if(loads.load != null)
 			foreach(uint i in loads.load) {
 				// Each load percentage is stored in a single byte.
-				byte j = (byte)i;
-				bites[index++] = j;
+				bites[index++] = (byte)i;
 			}
 			bites[index++] = (byte)loads.status;
 			putUshort(driverVersion);
@@ -220,8 +219,7 @@ namespace com.ixleria.allerel {
 			if(clocks.speed != null)
 			foreach(uint i in clocks.speed) {
 				// Each clock is stored in 16 bits, so only the low 16 bits of the value are kept.
-				ushort j = (ushort)i;
-				putUshort(j);
+				putUshort((ushort)i);
 			}
 			bites[index++] = (byte)clocks.status;
 			// Same milliwatt-to-watt rounding as the NVML record, so both layouts carry power in
@@ -235,26 +233,26 @@ namespace com.ixleria.allerel {
 		/// Writes in host byte order and stops at the end of the buffer instead of throwing.
 		/// </summary>
 		private void putUshort(ushort value) {
-			byte[] value0 = BitConverter.GetBytes(value);
-			for(int i = 0; i < value0.Length; i++) {
+			byte[] bytes = BitConverter.GetBytes(value);
+			for(int i = 0; i < bytes.Length; i++) {
 				if(index >= bites.Length) break;
-				bites[index++] = value0[i];
+				bites[index++] = bytes[i];
 			}
 		}
 
 		private void putUint(uint value) {
-			byte[] value0 = BitConverter.GetBytes(value);
-			for(int i = 0; i < value0.Length; i++) {
+			byte[] bytes = BitConverter.GetBytes(value);
+			for(int i = 0; i < bytes.Length; i++) {
 				if(index >= bites.Length) break;
-				bites[index++] = value0[i];
+				bites[index++] = bytes[i];
 			}
 		}
 
 		private void putUlong(ulong value) {
-			byte[] value0 = BitConverter.GetBytes(value);
-			for(int i = 0; i < value0.Length; i++) {
+			byte[] bytes = BitConverter.GetBytes(value);
+			for(int i = 0; i < bytes.Length; i++) {
 				if(index >= bites.Length) break;
-				bites[index++] = value0[i];
+				bites[index++] = bytes[i];
 			}
 		}
 
@@ -279,22 +277,22 @@ namespace com.ixleria.allerel {
 
 		private void getThermalSettings() {
 			thermalSettings = new ThermalSettings();
-			NvGPUThermalSettings thermalSettings0 = new NvGPUThermalSettings();
-			thermalSettings0.Version = NVAPI.GPU_THERMAL_SETTINGS_VER;
+			NvGPUThermalSettings settings = new NvGPUThermalSettings();
+			settings.Version = NVAPI.GPU_THERMAL_SETTINGS_VER;
 			// The API fills this fixed three-sensor buffer, and its returned count sets how many
 			// entries are copied.
-			thermalSettings0.Sensor = new NvSensor[3];
-			thermalSettings0.Count = 0;
+			settings.Sensor = new NvSensor[3];
+			settings.Count = 0;
 			thermalSettings.status = NvStatus.OK;
 			if (NVAPI.GPU_GetThermalSettings == null) {
 				thermalSettings.status = NvStatus.NULL_DELEGATE;
 				return;
 			}
-			thermalSettings.status = NVAPI.GPU_GetThermalSettings(handle, (int)NvThermalTarget.ALL, ref thermalSettings0);
-			thermalSettings.count = thermalSettings0.Count;
-			thermalSettings.sensors = new NvSensor[thermalSettings0.Count];
+			thermalSettings.status = NVAPI.GPU_GetThermalSettings(handle, (int)NvThermalTarget.ALL, ref settings);
+			thermalSettings.count = settings.Count;
+			thermalSettings.sensors = new NvSensor[settings.Count];
 			for(int i = 0; i < thermalSettings.sensors.Length; i++) {
-				thermalSettings.sensors[i] = thermalSettings0.Sensor[i];
+				thermalSettings.sensors[i] = settings.Sensor[i];
 			}
 		}
 
@@ -304,9 +302,9 @@ namespace com.ixleria.allerel {
 				tachReading.status = NvStatus.NULL_DELEGATE;
 				return;
 			}
-			uint tachReading0;
-			tachReading.status = NVAPI.GPU_GetTachReading(handle, out tachReading0);
-			tachReading.reading = tachReading0;
+			uint reading;
+			tachReading.status = NVAPI.GPU_GetTachReading(handle, out reading);
+			tachReading.reading = reading;
 			return;
 		}
 
@@ -338,40 +336,40 @@ namespace com.ixleria.allerel {
 
 		private void getCoolerSettings() {
 			coolerSettings = new CoolerSettings();
-			NvGPUCoolerSettings coolerSettings0 = new NvGPUCoolerSettings();
-			coolerSettings0.Version = NVAPI.GPU_COOLER_SETTINGS_VER;
+			NvGPUCoolerSettings settings = new NvGPUCoolerSettings();
+			settings.Version = NVAPI.GPU_COOLER_SETTINGS_VER;
 			// Room for 20 coolers is allocated up front for the API to fill.
-			coolerSettings0.Cooler = new NvCooler[20];
+			settings.Cooler = new NvCooler[20];
 			if(NVAPI.GPU_GetCoolerSettings == null) {
 				coolerSettings.status = NvStatus.NULL_DELEGATE;
 				return;
 			}
-			coolerSettings.status = NVAPI.GPU_GetCoolerSettings(handle, (int)NvGPUCoolerTarget.ALL, ref coolerSettings0);
-			coolerSettings.count = coolerSettings0.Count;
-			coolerSettings.coolers = new NvCooler[coolerSettings0.Count];
+			coolerSettings.status = NVAPI.GPU_GetCoolerSettings(handle, (int)NvGPUCoolerTarget.ALL, ref settings);
+			coolerSettings.count = settings.Count;
+			coolerSettings.coolers = new NvCooler[settings.Count];
 			for(int i = 0; i < coolerSettings.coolers.Length; i++) {
-				coolerSettings.coolers[i] = coolerSettings0.Cooler[i];
+				coolerSettings.coolers[i] = settings.Cooler[i];
 			}
 		}
 
-		private void GetClocks() {
+		private void getClocks() {
 			clocks = new Clocks();
-			NvClocks clocks0 = new NvClocks();
-			clocks0.Version = NVAPI.GPU_CLOCKS_VER;
+			NvClocks allClocks = new NvClocks();
+			allClocks.Version = NVAPI.GPU_CLOCKS_VER;
 			// The clock call fills a fixed 288-slot array.
-			clocks0.Clock = new uint[288];
+			allClocks.Clock = new uint[288];
 			if (NVAPI.GPU_GetAllClocks == null) {
 				clocks.status = NvStatus.NULL_DELEGATE;
 				return;
 			}
-			clocks.status = NVAPI.GPU_GetAllClocks(handle, ref clocks0);
+			clocks.status = NVAPI.GPU_GetAllClocks(handle, ref allClocks);
 			if(clocks.status == NvStatus.OK) {
 				clocks.speed = new uint[1];
 				// Slot 0 divided by 1000 is the default; a nonzero slot 30 replaces it, divided by
 				// 2000. For example, 1500000 in slot 0 or 3000000 in slot 30 both give 1500.
-				clocks.speed[0] = clocks0.Clock[0] / 1000;
-				if(clocks0.Clock[30] != 0) {
-					clocks.speed[0] = clocks0.Clock[30] / 2000;
+				clocks.speed[0] = allClocks.Clock[0] / 1000;
+				if(allClocks.Clock[30] != 0) {
+					clocks.speed[0] = allClocks.Clock[30] / 2000;
 				}
 				clocks.count = 1;
 			}
