@@ -682,22 +682,22 @@ namespace com.ixleria.allerel
         {
             // A fresh buffer and cursor on each call mean that repeated calls build the record
             // from scratch.
-            bites = new byte[1024];
+            buffer = new byte[1024];
             index = 0;
             serializeString(name);
             serializeString(serial);
             // the following version number is related to the ati api version used by the GPU
-            bites[index++] = (byte)apiVersion;
-            bites[index++] = (byte)activity.activityPercent;
+            buffer[index++] = (byte)apiVersion;
+            buffer[index++] = (byte)activity.activityPercent;
             putInt(activity.engineClock);
-            bites[index++] = (byte)activity.status;
-            bites[index++] = (byte)temperatureSensor.temp;
-            bites[index++] = (byte)temperatureSensor.status;
-            bites[index++] = (byte)fanSpeed.speed;
-            bites[index++] = (byte)fanSpeed.status;
-            // Trims the buffer to the bytes written; the returned array is also kept in bites.
-            Array.Resize<byte>(ref bites, index);
-            return bites;
+            buffer[index++] = (byte)activity.status;
+            buffer[index++] = (byte)temperatureSensor.temp;
+            buffer[index++] = (byte)temperatureSensor.status;
+            buffer[index++] = (byte)fanSpeed.speed;
+            buffer[index++] = (byte)fanSpeed.status;
+            // Trims the buffer to the bytes written; the returned array is also kept in buffer.
+            Array.Resize<byte>(ref buffer, index);
+            return buffer;
         }
         internal int adapterIndex;
         internal Activity activity = new Activity();

@@ -14,17 +14,17 @@ namespace com.ixleria.allerel
         internal string serial;
         protected int apiVersion;
         protected int index;
-        protected byte[] bites = new byte[1024];
+        protected byte[] buffer = new byte[1024];
 
         public GPU() { }
 
         protected void serializeString(string s)
         {
             byte[] bytes = cvAgent.Packet.serializeString(s);
-            // Stops at the end of bites, so an overlong string is cut short instead of throwing.
-            for (int i = 0; i < bytes.Length && index < bites.Length; i++, index++)
+            // Stops at the end of buffer, so an overlong string is cut short instead of throwing.
+            for (int i = 0; i < bytes.Length && index < buffer.Length; i++, index++)
             {
-                bites[index] = bytes[i];
+                buffer[index] = bytes[i];
             }
         }
 
@@ -32,9 +32,9 @@ namespace com.ixleria.allerel
         {
             // BitConverter uses machine byte order, which is little-endian on x86.
             byte[] bytes = BitConverter.GetBytes(value);
-            for (int i = 0; i < bytes.Length && index < bites.Length; i++, index++)
+            for (int i = 0; i < bytes.Length && index < buffer.Length; i++, index++)
             {
-                bites[index] = bytes[i];
+                buffer[index] = bytes[i];
             }
         }
     }

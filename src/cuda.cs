@@ -177,7 +177,7 @@ namespace com.ixleria.allerel {
         /// <summary>
         /// Replaced on every call to serialize.
         /// </summary>
-        byte[]                 bites = new byte[0x2200];
+        byte[]                 buffer = new byte[0x2200];
         int                    index;
 
         /// <summary>
@@ -374,13 +374,13 @@ namespace com.ixleria.allerel {
         public byte[] serialize() {
             // 0x200 bytes of header plus 0x200 for each device. The writes below are bounded by
             // the array length, and the array is cut to the bytes actually written.
-            bites = new byte[0x200 + cudaDevices.Count*0x200];
+            buffer = new byte[0x200 + cudaDevices.Count*0x200];
 
             index = 0;
             putUshort(SIGNATURE);
             // The count is stored in one byte, so only the low 8 bits of a count above 255 are
             // kept.
-            bites[index++] = (byte)cudaDevices.Count;
+            buffer[index++] = (byte)cudaDevices.Count;
             putUshort((ushort)driverVersion);
             putUshort((ushort)runtimeVersion);
 
@@ -390,48 +390,48 @@ namespace com.ixleria.allerel {
                 string name = device.device.Name;
                 byte[] bname = cvAgent.Packet.serializeString(name);
                 int i=0;
-                while (i < bname.Length && index < bites.Length) {
-                    bites[index] = bname[i];  ++i;  ++index;
+                while (i < bname.Length && index < buffer.Length) {
+                    buffer[index] = bname[i];  ++i;  ++index;
                 }
 
                 // These single-byte writes have no bound check, unlike the put helpers.
-                bites[index++] = (byte)device.device.ComputeCapability.Major;
-                bites[index++] = (byte)device.device.ComputeCapability.Minor;
+                buffer[index++] = (byte)device.device.ComputeCapability.Major;
+                buffer[index++] = (byte)device.device.ComputeCapability.Minor;
                 putUint(device.totalMemory);
-                bites[index++] = (byte)device.multiProcessorCount;
+                buffer[index++] = (byte)device.multiProcessorCount;
                 // MB/s values are cut to 16 bits, so anything above 65535 wraps around.
                 putUshort((ushort)device.bwtResult);
                 putUshort((ushort)device.bwtResultReverse);
-                bites[index++] = (byte)device.bus;
-                bites[index++] = (byte)device.slot;
-                bites[index++] = (byte)device.tccDriver;
-                bites[index++] = (byte)device.eccEnabled;
+                buffer[index++] = (byte)device.bus;
+                buffer[index++] = (byte)device.slot;
+                buffer[index++] = (byte)device.tccDriver;
+                buffer[index++] = (byte)device.eccEnabled;
             }
             // Trims to the bytes actually written so the record has no padding.
-            Array.Resize<byte>(ref bites, index);
-            return bites;
+            Array.Resize<byte>(ref buffer, index);
+            return buffer;
         }
 
         void putInt(int value) {
             // BitConverter uses the machine's byte order, which is little-endian on x86.
             byte[] b = BitConverter.GetBytes(value);
             int i = 0;
-            while (i < b.Length && index < bites.Length) {
-                bites[index] = b[i]; ++i; ++index;
+            while (i < b.Length && index < buffer.Length) {
+                buffer[index] = b[i]; ++i; ++index;
             }
         }
         void putUshort(ushort value) {
             byte[] b = BitConverter.GetBytes(value);
             int i = 0;
-            while (i < b.Length && index < bites.Length) {
-                bites[index] = b[i]; ++i; ++index;
+            while (i < b.Length && index < buffer.Length) {
+                buffer[index] = b[i]; ++i; ++index;
             }
         }
         void putUint(uint value) {
             byte[] b = BitConverter.GetBytes(value);
             int i = 0;
-            while (i < b.Length && index < bites.Length) {
-                bites[index] = b[i]; ++i; ++index;
+            while (i < b.Length && index < buffer.Length) {
+                buffer[index] = b[i]; ++i; ++index;
             }
         }
     }

@@ -124,19 +124,19 @@ namespace com.ixleria.allerel {
 		internal byte[] serialize() {
 			// The buffer has a fixed 1024 bytes. It is trimmed to the bytes actually written
 			// before it is returned.
-			bites = new byte[0x400];
+			buffer = new byte[0x400];
 			index = 0;
 			serializeString(name);
 			serializeString(serial);
 			// The api version byte tells the reader which of the two layouts follows the name and
 			// serial.
-			bites[index++] = (byte)apiVersion;
+			buffer[index++] = (byte)apiVersion;
 			if(apiVersion == 1)
 				nvapiSerialize();
 			else if(apiVersion == 2)
 				nvmlSerialize();
-			Array.Resize(ref bites, index);
-			return bites;
+			Array.Resize(ref buffer, index);
+			return buffer;
 		}
 
 		private void nvmlSerialize() {
@@ -144,21 +144,21 @@ namespace com.ixleria.allerel {
 			// the card.
 			string driverVersion = nvml.getDriverVersion();
 			serializeString(driverVersion);
-			bites[index++] = (byte)currentDriverModel;
-			bites[index++] = (byte)pendingDriverModel;
-			bites[index++] = (byte)temperatureSensor.temp;
-			bites[index++] = (byte)temperatureSensor.sensorType;
-			bites[index++] = (byte)temperatureSensor.status;
-			bites[index++] = (byte)fan.speed;
-			bites[index++] = (byte)fan.status;
-			bites[index++] = (byte)utilization.nvmlUtilization.gpu;
-			bites[index++] = (byte)utilization.nvmlUtilization.memory;
-			bites[index++] = (byte)utilization.status;
+			buffer[index++] = (byte)currentDriverModel;
+			buffer[index++] = (byte)pendingDriverModel;
+			buffer[index++] = (byte)temperatureSensor.temp;
+			buffer[index++] = (byte)temperatureSensor.sensorType;
+			buffer[index++] = (byte)temperatureSensor.status;
+			buffer[index++] = (byte)fan.speed;
+			buffer[index++] = (byte)fan.status;
+			buffer[index++] = (byte)utilization.nvmlUtilization.gpu;
+			buffer[index++] = (byte)utilization.nvmlUtilization.memory;
+			buffer[index++] = (byte)utilization.status;
 			// Memory figures are written as full 8-byte values.
 			putUlong(memory.nvmlMemory.total);
 			putUlong(memory.nvmlMemory.free);
 			putUlong(memory.nvmlMemory.used);
-			bites[index++] = (byte)memory.status;
+			buffer[index++] = (byte)memory.status;
 			serializeString(infoRomOEM);
 			serializeString(infoRomECC);
 			serializeString(infoRomPower);
@@ -168,60 +168,60 @@ namespace com.ixleria.allerel {
 			if(powerUsage % 1000 > 500) power++;
 			putUshort(power);
 			putUint(clock.speed);
-			bites[index++] = (byte)clock.status;
+			buffer[index++] = (byte)clock.status;
 		}
 
 		private void nvapiSerialize() {
 			// The count byte comes first so the reader knows how many 5-byte sensor records
 			// follow. With no sensor array, only the count and status are written.
-			bites[index++] = (byte)thermalSettings.count;
+			buffer[index++] = (byte)thermalSettings.count;
 			if(thermalSettings.sensors != null)
 			foreach(NvSensor sensor in thermalSettings.sensors) {
-				bites[index++] = (byte)sensor.Controller;
-				bites[index++] = (byte)sensor.DefaultMinTemp;
-				bites[index++] = (byte)sensor.DefaultMaxTemp;
-				bites[index++] = (byte)sensor.CurrentTemp;
-				bites[index++] = (byte)sensor.Target;
+				buffer[index++] = (byte)sensor.Controller;
+				buffer[index++] = (byte)sensor.DefaultMinTemp;
+				buffer[index++] = (byte)sensor.DefaultMaxTemp;
+				buffer[index++] = (byte)sensor.CurrentTemp;
+				buffer[index++] = (byte)sensor.Target;
 			}
-			bites[index++] = (byte)thermalSettings.status;
-			bites[index++] = (byte)tachReading.reading;
-			bites[index++] = (byte)tachReading.status;
-			bites[index++] = (byte)coolerSettings.count;
+			buffer[index++] = (byte)thermalSettings.status;
+			buffer[index++] = (byte)tachReading.reading;
+			buffer[index++] = (byte)tachReading.status;
+			buffer[index++] = (byte)coolerSettings.count;
 			if(coolerSettings.coolers != null)
 			foreach(NvCooler cooler in coolerSettings.coolers) {
-				bites[index++] = (byte)cooler.type;
-				bites[index++] = (byte)cooler.controller;
-				bites[index++] = (byte)cooler.defaultMin;
-				bites[index++] = (byte)cooler.defaultMax;
-				bites[index++] = (byte)cooler.currentMin;
-				bites[index++] = (byte)cooler.currentMax;
-				bites[index++] = (byte)cooler.currentLevel;
-				bites[index++] = (byte)cooler.defaultPolicy;
-				bites[index++] = (byte)cooler.currentPolicy;
-				bites[index++] = (byte)cooler.target;
-				bites[index++] = (byte)cooler.controlType;
-				bites[index++] = (byte)cooler.active;
+				buffer[index++] = (byte)cooler.type;
+				buffer[index++] = (byte)cooler.controller;
+				buffer[index++] = (byte)cooler.defaultMin;
+				buffer[index++] = (byte)cooler.defaultMax;
+				buffer[index++] = (byte)cooler.currentMin;
+				buffer[index++] = (byte)cooler.currentMax;
+				buffer[index++] = (byte)cooler.currentLevel;
+				buffer[index++] = (byte)cooler.defaultPolicy;
+				buffer[index++] = (byte)cooler.currentPolicy;
+				buffer[index++] = (byte)cooler.target;
+				buffer[index++] = (byte)cooler.controlType;
+				buffer[index++] = (byte)cooler.active;
 			}
-			bites[index++] = (byte)coolerSettings.status;
-			bites[index++] = (byte)loads.count;
+			buffer[index++] = (byte)coolerSettings.status;
+			buffer[index++] = (byte)loads.count;
 			if(loads.load != null)
 			foreach(uint i in loads.load) {
 				// Each load percentage is stored in a single byte.
-				bites[index++] = (byte)i;
+				buffer[index++] = (byte)i;
 			}
-			bites[index++] = (byte)loads.status;
+			buffer[index++] = (byte)loads.status;
 			putUshort(driverVersion);
 			serializeString(buildBranch);
 			putUint(totalMemory);
 			putUint(freeMemory);
-			bites[index++] = (byte)memoryInfo.status;
-			bites[index++] = (byte)clocks.count;
+			buffer[index++] = (byte)memoryInfo.status;
+			buffer[index++] = (byte)clocks.count;
 			if(clocks.speed != null)
 			foreach(uint i in clocks.speed) {
 				// Each clock is stored in 16 bits, so only the low 16 bits of the value are kept.
 				putUshort((ushort)i);
 			}
-			bites[index++] = (byte)clocks.status;
+			buffer[index++] = (byte)clocks.status;
 			// Same milliwatt-to-watt rounding as the NVML record, so both layouts carry power in
 			// whole watts.
 			ushort power = (ushort)(powerUsage / 1000);
@@ -235,24 +235,24 @@ namespace com.ixleria.allerel {
 		private void putUshort(ushort value) {
 			byte[] bytes = BitConverter.GetBytes(value);
 			for(int i = 0; i < bytes.Length; i++) {
-				if(index >= bites.Length) break;
-				bites[index++] = bytes[i];
+				if(index >= buffer.Length) break;
+				buffer[index++] = bytes[i];
 			}
 		}
 
 		private void putUint(uint value) {
 			byte[] bytes = BitConverter.GetBytes(value);
 			for(int i = 0; i < bytes.Length; i++) {
-				if(index >= bites.Length) break;
-				bites[index++] = bytes[i];
+				if(index >= buffer.Length) break;
+				buffer[index++] = bytes[i];
 			}
 		}
 
 		private void putUlong(ulong value) {
 			byte[] bytes = BitConverter.GetBytes(value);
 			for(int i = 0; i < bytes.Length; i++) {
-				if(index >= bites.Length) break;
-				bites[index++] = bytes[i];
+				if(index >= buffer.Length) break;
+				buffer[index++] = bytes[i];
 			}
 		}
 
