@@ -37,7 +37,7 @@ namespace com.ixleria.allerel
         //  'reverse' - device to host transfer
         internal static int testHostToDeviceTransfer(int device, bool nonstop, bool reverse)
         {
-            float elapsedTimeInMs = 0.0f;
+            float bandwidthInMBs = 0.0f;
 
             CUcontext ctx = new CUcontext();
             IntPtr hostMem = new IntPtr(); 
@@ -106,12 +106,12 @@ namespace com.ixleria.allerel
                 float elapsedTimeInMS = cuda.ElapsedTime(start, stop);
 
                 // calc bandwidth in MB/s
-                elapsedTimeInMs = (1000.0f * (float)(nbytes) * (float)(iterations)) / (elapsedTimeInMS * (float)(1 << 20));
+                bandwidthInMBs = (1000.0f * (float)(nbytes) * (float)(iterations)) / (elapsedTimeInMS * (float)(1 << 20));
             }
             catch (ThreadInterruptedException)
             {
                 // An interrupted run reports 0; callers read 0 as "no result".
-                elapsedTimeInMs = 0.0f;
+                bandwidthInMBs = 0.0f;
             }
             finally
             {
@@ -124,7 +124,7 @@ namespace com.ixleria.allerel
                 cuda.DestroyContext(ctx);
             }
             // Rounded up to a whole MB/s for the caller.
-            return (int) Math.Ceiling(elapsedTimeInMs);
+            return (int) Math.Ceiling(bandwidthInMBs);
         }
 
         /// <summary>
