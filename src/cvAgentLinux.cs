@@ -93,9 +93,9 @@ namespace com.ixleria.allerel
                     // unexpected driver gives 0xFF.
                     if (input.Length < 18)
                         gpu.configManagerCode = 28;
-                    else if (gpu.vendorId == (ushort)0x10DE && input[17].Contains("nvidia"))
+                    else if (gpu.vendorId == (ushort)plx.pciVendorID.nvidia && input[17].Contains("nvidia"))
                         gpu.configManagerCode = 0;
-                    else if (gpu.vendorId == (ushort)0x1002 && input[17].Contains("fglrx"))
+                    else if (gpu.vendorId == (ushort)plx.pciVendorID.ati && input[17].Contains("fglrx"))
                         gpu.configManagerCode = 0;
                     else
                         gpu.configManagerCode = 0xFF;

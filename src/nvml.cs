@@ -280,7 +280,7 @@ static extern nvmlReturn_t nvmlDeviceGetMaxClockInfo(IntPtr device,nvmlClockType
 		// This only acts on GPUs found by the last scan, so scan must run first.
 		foreach (nvidiaGPU nvGPU in nvidiaGPUs){
 			device = nvGPU.device;
-			nvret=nvmlDeviceGetApplicationsClock(device,0,out applicationClock);
+			nvret=nvmlDeviceGetApplicationsClock(device,(uint)nvmlClockType_t.NVML_CLOCK_CORE,out applicationClock);
 			//Get max mem clock
 			nvret=nvmlDeviceGetMaxClockInfo(device,nvmlClockType_t.NVML_CLOCK_MEM,out maxMemClock);
 			//Get max SM clock
