@@ -161,7 +161,7 @@ namespace com.ixleria.allerel
                 // Stdout is read to the end before waiting, so a full pipe cannot block the child
                 // process.
                 string output = proc.StandardOutput.ReadToEnd();
-                proc.WaitForExit((int)STRESS_TEST_INTERVAL);
+                proc.WaitForExit(STRESS_TEST_INTERVAL);
                 proc.Close();
                 return output;
             }

@@ -126,12 +126,12 @@ namespace com.ixleria.allerel
             // most significant as 130+digit, then 129 to end. For example, 8080 is sent as
             // 130,138,130,138,130. Ports above 99999 are not representable.
             sc.ExecuteCommand(128);
-            int mask = 10000;
+            int divisor = 10000;
             for (int i = 0; i < 5; i++)
             {
-                sc.ExecuteCommand(130 + (port / mask));
-                port -= mask * (port / mask);
-                mask /= 10;
+                sc.ExecuteCommand(130 + (port / divisor));
+                port -= divisor * (port / divisor);
+                divisor /= 10;
             }
             sc.ExecuteCommand(129);
         }

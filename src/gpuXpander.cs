@@ -310,8 +310,8 @@ namespace com.ixleria.allerel
             {
                 // Narrowed to a byte. All ports in the table are at most 21.
                 byte port = (byte)(board.getPort(s + 1));
-                if (port == (byte)0) continue;
-                if (switches[0].setG1Compat((byte)port, slots[s]) == false)
+                if (port == 0) continue;
+                if (switches[0].setG1Compat(port, slots[s]) == false)
                 {
                     return false;
                 }
