@@ -381,17 +381,16 @@ namespace com.ixleria.allerel
             plxStatus status = plxStatus.ApiSuccess;
             int index = 0;
 
-            // Here busnum is the DeviceFind match index, not a bus number; at most 128 PLX
-            // functions are examined. The scan ends on the first failure, including "no more
-            // devices".
-            for (ushort busnum = 0; busnum < 128 && status == plxStatus.ApiSuccess; busnum++)
+            // At most 128 PLX functions are examined. The scan ends on the first failure,
+            // including "no more devices".
+            for (ushort deviceNumber = 0; deviceNumber < 128 && status == plxStatus.ApiSuccess; deviceNumber++)
             {
                 key.Revision = 255;
                 key.bus = key.slot = key.function = 255;
                 key.SubDeviceId = 65535;
                 key.DeviceId = key.SubVendorId = 65535;
                 key.VendorId = (ushort)pciVendorID.plx;
-                status = PlxPci_DeviceFind(ref key, busnum);
+                status = PlxPci_DeviceFind(ref key, deviceNumber);
                 if (status == plxStatus.ApiSuccess)
                 {
                     status = PlxPci_DeviceOpen(ref key, out device);
